@@ -43,9 +43,9 @@ static class DiagnosticLog
             // Pfad, Rückfrageparameter oder anderer Inhalt einer Adresse an die
             // Diagnoseprotokollierung geraten kann (Datensparsamkeit, RR C3).
             string format = Resources.StringTable.GetText7();
-            // Only scheme and authority reach the log. Newlines in the message become spaces so
-            // that each entry stays on one line.
-            string line = $"{DateTime.UtcNow.ToString(format)}{Resources.StringTable.GetText8()}{address.GetLeftPart(UriPartial.Authority)}{Resources.StringTable.GetText8()}{message.Replace('\n', ' ').Replace('\r', ' ')}";
+            // Only scheme, host and port reach the log, never a user name or password. Newlines in
+            // the message become spaces so that each entry stays on one line.
+            string line = $"{DateTime.UtcNow.ToString(format)}{Resources.StringTable.GetText8()}{address.GetComponents(UriComponents.SchemeAndServer, UriFormat.UriEscaped)}{Resources.StringTable.GetText8()}{message.Replace('\n', ' ').Replace('\r', ' ')}";
             File.AppendAllText(file, line + Environment.NewLine);
         }
         catch (Exception)

@@ -36,13 +36,13 @@ static class ServerCertificateValidator
     }
 
     /// <summary>Verbindet sich mit dem Ziel, sammelt dessen Zertifikat und bewertet es. Ziele ohne
-    /// HTTPS bleiben ohne Prüfung.</summary>
+    /// HTTPS gelten ohne Prüfung als nicht vertrauenswürdig.</summary>
     public static async Task<(TrustLevel urteil, string grund)> VerifyServerAsync(PinnedEndpoint ziel)
     {
         X509Certificate2? erhalten = null;
-        // Non-HTTPS targets count as trusted without any connection being made.
+        // Non-HTTPS targets count as untrusted without any connection being made.
         if (ziel.Adresse.Scheme != Uri.UriSchemeHttps)
-            return (TrustLevel.Vertrauenswuerdig, StringTable.GetText109());
+            return (TrustLevel.NichtVertrauenswuerdig, StringTable.GetText109());
 
         // One eight-second budget covers both connecting and the handshake.
         using var abbruch = new CancellationTokenSource(Zeitlimit);
