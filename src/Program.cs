@@ -119,7 +119,7 @@ internal sealed class CampusForm : Form
         ansicht.WebMessageReceived += NachrichtErhalten;
         ansicht.ServerCertificateErrorDetected += ServerzertifikatsfehlerErkannt;
         ansicht.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.Document, CoreWebView2WebResourceRequestSourceKinds.All);
-        ansicht.WebResourceRequested += UnterbreitungUmleiten;
+        ansicht.WebResourceRequested += DokumentanfragePruefen;
         ansicht.Navigate(_ziel.Adresse.AbsoluteUri);
     }
 
@@ -134,7 +134,7 @@ internal sealed class CampusForm : Form
     /// document load before the page is served; a failed or throwing check answers with a 403 so no
     /// unverified content loads.
     /// </summary>
-    private async void UnterbreitungUmleiten(object? sender, CoreWebView2WebResourceRequestedEventArgs ereignis)
+    private async void DokumentanfragePruefen(object? sender, CoreWebView2WebResourceRequestedEventArgs ereignis)
     {
         if (ereignis.ResourceContext != CoreWebView2WebResourceContext.Document)
         {
@@ -204,8 +204,8 @@ internal sealed class CampusForm : Form
         var nichtErreichbar = !ereignis.IsSuccess &&
             ereignis.HttpStatusCode == 0 &&
             ereignis.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled;
-        var unterboteneKarte = ereignis.HttpStatusCode is 502 or 503 or 504;
-        if (nichtErreichbar || unterboteneKarte)
+        var gatewayFehler = ereignis.HttpStatusCode is 502 or 503 or 504;
+        if (nichtErreichbar || gatewayFehler)
         {
             Fehlerseite(ErrorPageKind.NichtErreichbar);
         }
@@ -248,7 +248,7 @@ internal sealed class CampusForm : Form
     {
         string? kennung = null;
         string? herausforderung = null;
-        string? bedienung = null;
+        string? benutzername = null;
         try
         {
             using var dokument = System.Text.Json.JsonDocument.Parse(json);
@@ -264,7 +264,7 @@ internal sealed class CampusForm : Form
             herausforderung = wurzel.TryGetProperty(StringTable.GetText97(), out var h) && h.ValueKind == System.Text.Json.JsonValueKind.String
                 ? h.GetString()
                 : null;
-            bedienung = wurzel.TryGetProperty("benutzername", out var b) && b.ValueKind == System.Text.Json.JsonValueKind.String
+            benutzername = wurzel.TryGetProperty("benutzername", out var b) && b.ValueKind == System.Text.Json.JsonValueKind.String
                 ? b.GetString()
                 : null;
         }
@@ -278,13 +278,13 @@ internal sealed class CampusForm : Form
             kennung = null;
         }
 
-        SignedRecord? schliessung = null;
+        SignedRecord? siegel = null;
         try
         {
             // Signing runs off the UI thread; a failure is logged and answered with a status field
             // instead of signature fields.
-            schliessung = await Task.Run(() =>
-                BuildIdentity.Issue(_schluessel, herausforderung, bedienung));
+            siegel = await Task.Run(() =>
+                BuildIdentity.Issue(_schluessel, herausforderung, benutzername));
         }
         catch (Exception fehler)
         {
@@ -303,10 +303,10 @@ internal sealed class CampusForm : Form
             return;
         }
 
-        _ansicht.CoreWebView2.PostWebMessageAsJson(AnmeldungsAngaben(kennung, schliessung));
+        _ansicht.CoreWebView2.PostWebMessageAsJson(AnmeldungsAngaben(kennung, siegel));
     }
 
-    private static string AnmeldungsAngaben(string? herausforderung, SignedRecord? siegel)
+    private static string AnmeldungsAngaben(string? kennung, SignedRecord? siegel)
     {
         using var strom = new MemoryStream();
         using var schreiber = new System.Text.Json.Utf8JsonWriter(strom);
@@ -314,7 +314,7 @@ internal sealed class CampusForm : Form
         schreiber.WriteString("name", "webauthn-attestation");
         // The echoed value is the request's "herausforderung" id, not the challenge text that was
         // signed.
-        if (herausforderung is null) schreiber.WriteNull("herausforderung"); else schreiber.WriteString("herausforderung", herausforderung);
+        if (kennung is null) schreiber.WriteNull("herausforderung"); else schreiber.WriteString("herausforderung", kennung);
         if (siegel is null)
         {
             schreiber.WriteString("status", "nicht erreichbar");
@@ -347,18 +347,18 @@ internal sealed class CampusForm : Form
     /// Parameters are concatenated into HTML unescaped, so only fixed texts are passed. The button
     /// posts NachrichtErneut, which NachrichtErhalten checks for.
     /// </summary>
-    private static string Fehlerseite(string zeile, string vorschlag, string zeigehof)
+    private static string Fehlerseite(string ueberschrift, string vorschlag, string knopftext)
     {
         return "<!doctype html><meta charset=\"utf-8\">" +
-            "<title>" + zeile + "</title>" +
+            "<title>" + ueberschrift + "</title>" +
             "<style>body{font-family:system-ui,Helvetica,Arial,sans-serif;color:#21262b;" +
             "display:flex;justify-content:center;padding:15vh 24px}main{max-width:460px}" +
             "h1{font-size:1.5rem}button{font:inherit;padding:.6em 1.4em;border:0;border-radius:4px;" +
             "background:#2b4b6f;color:#fff}</style>" +
             "<main>" +
-            "<h1>" + zeile + "</h1>" +
+            "<h1>" + ueberschrift + "</h1>" +
             "<p>" + vorschlag + "</p>" +
-            "<p><button>" + zeigehof + "</button></p>" +
+            "<p><button>" + knopftext + "</button></p>" +
             "</main>" +
             "<script>document.querySelector('button').addEventListener('click',function(){" +
             "window.chrome.webview.postMessage('" + NachrichtErneut + "');});</script>";
@@ -384,9 +384,9 @@ internal sealed class CampusForm : Form
         if (Vertrauenswuerdig(ereignis.RequestUri))
         {
             using var zertifikat = ereignis.ServerCertificate.ToX509Certificate2();
-            var urteil = ServerCertificateValidator.EvaluateServerCertificate(zertifikat, _ziel);
-            vertraut = urteil.Item1 == TrustLevel.Vertrauenswuerdig;
-            fehlerstand = fehlerstand + ": " + urteil.Item2;
+            var bewertung = ServerCertificateValidator.EvaluateServerCertificate(zertifikat, _ziel);
+            vertraut = bewertung.urteil == TrustLevel.Vertrauenswuerdig;
+            fehlerstand = fehlerstand + ": " + bewertung.grund;
         }
 
         // AlwaysAllow lets WebView2 remember the decision for this host, so only a certificate
@@ -401,12 +401,12 @@ internal sealed class CampusForm : Form
             {
                 // Posted through BeginInvoke so the error page is navigated after this event
                 // handler returns.
-                BeginInvoke(new Action(WartungsfehlerseiteNachZertifikat));
+                BeginInvoke(new Action(FehlerseiteNachZertifikat));
             }
         }
     }
 
-    private void WartungsfehlerseiteNachZertifikat()
+    private void FehlerseiteNachZertifikat()
     {
         Fehlerseite(ErrorPageKind.NichtVertrauenswuerdig);
     }
