@@ -37,7 +37,7 @@ static partial class BuildIdentity
     private static partial Regex KennungMuster();
 
     [GeneratedRegex("^[0-9a-f]{32}$")]
-    private static partial Regex Muster();
+    private static partial Regex StempelMuster();
 
     /// <summary>Prüft, dass Stempel und Stand in der Form ihres Bezugs stehen.</summary>
     public static void ValidateBuildInfo()
@@ -46,7 +46,7 @@ static partial class BuildIdentity
         if (Stand.Length is 0 or > 40 || Stand.Contains('\n'))
             throw new InvalidOperationException("Der Stand ist nicht im erwarteten Format.");
         // Genau 32 Hexziffern in Kleinschreibung.
-        if (!Muster().IsMatch(Stempel))
+        if (!StempelMuster().IsMatch(Stempel))
             throw new InvalidOperationException("Der Eigenstempel ist nicht im erwarteten Format.");
     }
 
@@ -68,16 +68,16 @@ static partial class BuildIdentity
         return new SignedRecord(schluessel.OeffentlicherSchluessel, schluessel.Sign(nachricht), Stand, Pruefsumme, Stempel);
     }
 
-    static string StandAusAssembly(string schluessel) =>
+    static string MetadatenWert(string schluessel) =>
         typeof(BuildIdentity).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .FirstOrDefault(x => x.Key == schluessel)?.Value?.Trim() ?? "-";
 
     /// <summary>Stand und Eigenstempel aus den Assembly-Metadaten.</summary>
-    public static string Stand { get; } = StandAusAssembly("CAMPUS.stand");
+    public static string Stand { get; } = MetadatenWert("CAMPUS.stand");
     /// <summary>
     /// Lowercased so the all-lowercase stamp pattern in ValidateBuildInfo can match.
     /// </summary>
-    public static string Stempel { get; } = StandAusAssembly("CAMPUS.eigenstempel").ToLowerInvariant();
+    public static string Stempel { get; } = MetadatenWert("CAMPUS.eigenstempel").ToLowerInvariant();
 
     /// <summary>Prüfsumme über die gestartete Datei und die Assembly.</summary>
     public static string Pruefsumme { get; } = PruefsummeBerechnen();
