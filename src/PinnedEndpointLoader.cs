@@ -24,7 +24,7 @@ internal static class PinnedEndpointLoader
         // ToDictionary throws if the same metadata key appears twice. A null value is replaced by
         // a fixed fallback text.
         var werte = typeof(PinnedEndpointLoader).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
-            .ToDictionary(_ => _.Key, _ => _.Value ?? Resources.StringTable.GetText16());
+            .ToDictionary(eintrag => eintrag.Key, eintrag => eintrag.Value ?? Resources.StringTable.GetText16());
         werte.TryGetValue(Resources.StringTable.GetText13(), out string adresseText);
         werte.TryGetValue(Resources.StringTable.GetText14(), out string pinText);
 
