@@ -56,7 +56,6 @@ static class ServerCertificateValidator
             return (TrustLevel.NichtErreichbar, StringTable.GetText110());
         }
 
-        erhalten = null;
         // Das Zertifikat wird nur eingesammelt; das Urteil fällt danach über die Pins.
         using var ssl = new SslStream(client.GetStream(), false, (sender, zertifikat, kette, fehler) =>
         {
