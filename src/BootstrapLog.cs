@@ -126,7 +126,7 @@ internal sealed class PinnedEndpoint : IEquatable<PinnedEndpoint>
     {
         // The hash combines the type, the address and the list reference with the same multiplier
         // at each step, which keeps it consistent with Equals.
-        return (global::System.Collections.Generic.EqualityComparer<global::System.Type>.Default.GetHashCode(EqualityContract) * -1521134295 + global::System.Collections.Generic.EqualityComparer<global::System.Uri>.Default.GetHashCode(adresse)) * -1521134295 + global::System.Collections.Generic.EqualityComparer<global::System.Collections.Generic.IReadOnlyList<byte[]>>.Default.GetHashCode(pins);
+        return (EqualityComparer<Type>.Default.GetHashCode(EqualityContract) * -1521134295 + EqualityComparer<Uri>.Default.GetHashCode(adresse)) * -1521134295 + EqualityComparer<IReadOnlyList<byte[]>>.Default.GetHashCode(pins);
     }
 
     public override bool Equals(object obj)
@@ -136,7 +136,7 @@ internal sealed class PinnedEndpoint : IEquatable<PinnedEndpoint>
 
     public bool Equals(PinnedEndpoint other)
     {
-        return ReferenceEquals(this, other) || other is not null && EqualityContract == other.EqualityContract && global::System.Collections.Generic.EqualityComparer<global::System.Uri>.Default.Equals(adresse, other.adresse) && global::System.Collections.Generic.EqualityComparer<global::System.Collections.Generic.IReadOnlyList<byte[]>>.Default.Equals(pins, other.pins);
+        return ReferenceEquals(this, other) || other is not null && EqualityContract == other.EqualityContract && EqualityComparer<Uri>.Default.Equals(adresse, other.adresse) && EqualityComparer<IReadOnlyList<byte[]>>.Default.Equals(pins, other.pins);
     }
 
     public void Deconstruct(out Uri adresse, out IReadOnlyList<byte[]> pins)
