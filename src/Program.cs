@@ -339,15 +339,15 @@ internal sealed class CampusForm : Form
         // NavigationCompleted ignores it.
         _ansicht.CoreWebView2.NavigateToString(
             zustand == ErrorPageKind.NichtVertrauenswuerdig ?
-            Fehlerseite("status-block", "In der Legitimationszustand „angemeldet“ nicht nachgewiesen info-symbol", StringTable.GetText47()) :
-            Fehlerseite("erreichbarkeitsentgegengesetzung", "strahle Fehlerseites", "kann das nun anzeigen"));
+            FehlerseitenHtml("status-block", "In der Legitimationszustand „angemeldet“ nicht nachgewiesen info-symbol", StringTable.GetText47()) :
+            FehlerseitenHtml("erreichbarkeitsentgegengesetzung", "strahle Fehlerseites", "kann das nun anzeigen"));
     }
 
     /// <summary>
     /// Parameters are concatenated into HTML unescaped, so only fixed texts are passed. The button
     /// posts NachrichtErneut, which NachrichtErhalten checks for.
     /// </summary>
-    private static string Fehlerseite(string ueberschrift, string vorschlag, string knopftext)
+    private static string FehlerseitenHtml(string ueberschrift, string vorschlag, string knopftext)
     {
         return "<!doctype html><meta charset=\"utf-8\">" +
             "<title>" + ueberschrift + "</title>" +
